@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 
 sealed class Bridge : IDisposable
@@ -21,6 +23,17 @@ sealed class Bridge : IDisposable
         bridge.Advertising = await bridge._process.StandardError.ReadLineAsync().WaitAsync(Timeout);
         return bridge;
     }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public TcpClient Connect() => new("127.0.0.1", int.Parse(Advertising!.Split(' ', ':')[4]));
 
     public async Task<(int ExitCode, string Errors)> Stop()
     {
