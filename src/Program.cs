@@ -65,19 +65,24 @@ static class Program
 
         var upstream = PumpBluetoothToWebSocket(reader, websocket, cancellationToken);
         var downstream = PumpWebSocketToBluetooth(websocket, writer, cancellationToken);
-        await Task.WhenAny(upstream, downstream);
+        var finished = await Task.WhenAny(upstream, downstream);
         try { await websocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "closed", CancellationToken.None); }
         catch { }
+        await finished;
     }
 
     static async Task PumpBluetoothToWebSocket(DataReader reader, ClientWebSocket websocket, CancellationToken cancellationToken)
     {
         var pending = new StringBuilder();
+        var decoder = Encoding.UTF8.GetDecoder();
         while (!cancellationToken.IsCancellationRequested)
         {
             var count = await reader.LoadAsync(4096).AsTask(cancellationToken);
             if (count == 0) break;
-            pending.Append(reader.ReadString(count));
+            var received = new byte[count];
+            reader.ReadBytes(received);
+            var chars = new char[decoder.GetCharCount(received, false)];
+            pending.Append(chars, 0, decoder.GetChars(received, chars, false));
             while (true)
             {
                 var text = pending.ToString();

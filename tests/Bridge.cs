@@ -26,11 +26,9 @@ sealed class Bridge : IDisposable
 
     public static int FreePort()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
     public TcpClient Connect() => new("127.0.0.1", int.Parse(Advertising!.Split(' ', ':')[4]));

@@ -30,9 +30,10 @@ public class BridgeTests
         Assert.Equal("?role=bluetooth", context.Request.Url!.Query);
         var websocket = (await context.AcceptWebSocketAsync(null)).WebSocket;
 
-        await stream.WriteAsync("one\r\n\n  two  \nhé"u8.ToArray());
+        var bytes = "one\r\n\n  two  \nhéllo\n"u8.ToArray();
+        await stream.WriteAsync(bytes[..^5]);
         await Task.Delay(100);
-        await stream.WriteAsync("llo\n"u8.ToArray());
+        await stream.WriteAsync(bytes[^5..]);
         var buffer = new byte[100];
         foreach (var line in new[] { "one", "two", "héllo" })
         {

@@ -87,11 +87,10 @@ namespace Windows.Storage.Streams
             return (uint)read;
         });
 
-        public string ReadString(uint codeUnitCount)
+        public void ReadBytes(byte[] value)
         {
-            var text = Encoding.UTF8.GetString([.. _kept[..(int)codeUnitCount]]);
-            _kept.RemoveRange(0, (int)codeUnitCount);
-            return text;
+            _kept.CopyTo(0, value, 0, value.Length);
+            _kept.RemoveRange(0, value.Length);
         }
 
         public void Dispose() { }
